@@ -1,4 +1,3 @@
-using BrivoBex.Properties;
 using BrivoBex.ViewModels;
 using Microsoft.Win32;
 using Panuon.UI.Silver;

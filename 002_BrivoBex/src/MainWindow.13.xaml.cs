@@ -14,8 +14,6 @@ using BrivoBex.ViewModels;
 using Microsoft.Win32;  //open save file using this libaray
 using Panuon.UI.Silver;
 using Panuon.UI.Silver.Core;
-using ToolGui;
-using static BrivoBex.ViewModels.DownLoad;
 
 namespace BrivoBex
 {

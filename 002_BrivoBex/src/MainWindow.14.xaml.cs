@@ -1,11 +1,4 @@
-using BrivoBex.Data;
-using BrivoBex.Model;
-using BrivoBex.Act;
 using BrivoBex.ViewModels;
-using BrivoBex.Model.Data;
-using BrivoBex.Model.Prj;
-using BrivoBex.UI;
-using BrivoBex.Act.Installer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

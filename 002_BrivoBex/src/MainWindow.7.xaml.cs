@@ -25,10 +25,6 @@ namespace BrivoBex
     /// </summary>
     public partial class MainWindow : WindowX
     {
-        /// <summary>
-        /// The product model.
-        /// </summary>
-        public static ProductModel productModels = new ProductModel();
 
         #region IspDevice
         /// <summary>

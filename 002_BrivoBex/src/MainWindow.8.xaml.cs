@@ -1,7 +1,4 @@
 using BrivoBex.ViewModels;
-using BrivoBex.ViewModels.DuDefine;
-using BrivoBex.ViewModels.ProgDefine;
-using BrivoBex.ViewModels.RemoteDefine;
 using Microsoft.Win32;
 using NLog;
 using NLog.Layouts;

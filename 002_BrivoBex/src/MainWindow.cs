@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using CSharpAPI;
 using BrivoBex.ViewModels;
 using NLog;
 using Panuon.UI.Silver;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -11,7 +12,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BrivoBex.LibUsbWindow;
 using BrivoBex.LogHelper;
 using BrivoBex.ViewModels;
 using Microsoft.Win32;
@@ -25,6 +25,114 @@ namespace BrivoBex
 {
     public partial class MainWindow : WindowX
     {
+        private delegate void CppCallBack();
+        private double initX = 0;
+        private double initY = 0;
+        private bool InitFlag = true;
+        private readonly string Prog_FW_Path = @"BrivoBex.Resources.APM32_PROG_v0.29_2024-4-22 161405.bin";
+        private readonly string Prog_Boot_Path = @"BrivoBex.Resources.BootLoaderv3.1_0x08002000_APPv99.99_0x08004000_2023-8-30 105617.bin";
+        private DelegateCommand dc = null;
+        private bool CommucationTypeFlag = true;
+        private byte[] ProgBootloaderByte = null;
+        private bool BootLoderUpgrate = false;
+        private int StartAddressResult = 0;
+        private CppCallBack ProgAddHandler;
+        private CppCallBack ProgRemoveHandler;
+        private CppCallBack ProgProgressValueHandler;
+        private CppCallBack DfuProgressValueHandler;
+        private CppCallBack IspProgressValueHandler;
+        private bool saveFile = false;
+        private string saveFileName = String.Empty;
+        private string beginText = null;
+        private Dictionary<String, ViewModels.ProgClass.HID_DEVICE_INFO> myDictionary;
+        private bool ConfigInfoinvalid = false;
+        public static string SysDirectory = "";
+        public static string ExePath = "";
+        private string PathDownCurrent = string.Empty;
+        private bool isProgUpdateFWSuccess = false;
+        private bool WriteConfigOnly = true;
+        private int MutilCountNumber = 0;
+        private byte[] OptionBytes_Auto = null;
+        private bool AutoOperationFlag = true;
+        private bool AutoRunFlag = true;
+        public ViewModels.Read32BitVM Read32VM;
+        public ViewModels.Read16BitVM Read16VM;
+        public ViewModels.Read8BitVM Read8VM;
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            productModels = new ProductModel();
+
+
+
+            //设置显示窗体大小不超过自己的屏幕大小
+            double systemwidth = SystemParameters.PrimaryScreenWidth;
+            double systemheigtht = SystemParameters.PrimaryScreenHeight;
+            this.Width = 1320;
+            this.Height = 780;
+
+            if ((systemwidth < 1320) || (systemheigtht < 780))
+            {
+                // On a screen smaller than 1320x780 both sides scale by the square of the screen
+                // ratio, e.g. a 1280-wide screen gives 1280 * (1280/1320) ≈ 1241, so the window
+                // stays inside the screen.
+                double widthRate = systemwidth / 1320;
+                double heightRate = systemheigtht / 780;
+                this.Width = systemwidth * widthRate;
+                this.Height = systemheigtht * heightRate;
+            }
+            this.MinWidth = this.Width;
+            // The minimum size is locked to the starting size, so the window can grow but never
+            // shrink below what the constructor chose.
+            this.MinHeight = this.Height;
+            initX = this.Width;// 初始窗口宽  
+            initY = this.Height;// 初始窗口高
+            this.DataContext = productModels;
+
+            string name = CultureInfo.InstalledUICulture.NativeName;
+            // English is chosen for every installed UI culture except the exact native name
+            // "中文(中国)"; other Chinese cultures fall back to English.
+            MainWindowViewModel.isEnglish  = !name.Equals("中文(中国)");
+            SetLanguage();
+        }
+
+
+        private void SetLanguage()
+        {
+            // 先加载语言资源文件
+            this.Resources.MergedDictionaries.Clear();
+            ResourceDictionary resources = new ResourceDictionary();
+                           
+            if (MainWindowViewModel.isEnglish)
+            {
+                // 英文
+                resources.Source = new Uri(@"pack://application:,,,/Language/English.xaml", UriKind.Absolute);
+            }
+            else
+            {
+                // 中文
+                resources.Source = new Uri(@"pack://application:,,,/Language/Chinese.xaml", UriKind.Absolute);
+            }
+            this.Resources.MergedDictionaries.Add(resources);
+           
+        }
+
+        private void LanguageSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var tmp = (sender as ComboBox).SelectedItem as ComboBoxItem;
+            // Only the exact item text "中文" selects Chinese; any other item switches to English.
+            if (tmp.Content.ToString().Equals("中文"))
+            {
+                MainWindowViewModel.isEnglish = false;
+            }
+            else
+            {
+                MainWindowViewModel.isEnglish = true;
+            }
+            SetLanguage();
+
+        }
         private string Tools_enCrypt(char[] jiAry)
         {
             char[] buf=new char[25];

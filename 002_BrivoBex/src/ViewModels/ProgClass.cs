@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BrivoBex.Resources;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.IO;
 using BrivoBex.ViewModels;
 using System.Windows.Interop;
 using System.Windows;
-using BrivoBex.Entities;
 
 namespace BrivoBex.ViewModels
 {

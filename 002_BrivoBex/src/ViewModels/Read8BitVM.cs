@@ -1,5 +1,3 @@
-using BrivoBex.Utils;
-using MirofenUsbApi;
 using System;
 using System.Linq;
 using System.Collections.Generic;
