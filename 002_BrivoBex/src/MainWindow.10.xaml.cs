@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -530,6 +531,74 @@ namespace BrivoBex
         private void OptionByteSelect_UnChecked(object sender, RoutedEventArgs e)
         {
             OnlineDown.Visibility = Visibility.Visible;
+        }
+        #endregion
+        #region//SaveProgConfig
+        /// <summary>
+        /// Keeps the PROG (deviceType 2) or Programmer (deviceType 4) settings shown now as the 35
+        /// config bytes in the layout ShowConfig reads back; other modes keep nothing.
+        /// </summary>
+        private void SaveProgConfig()
+        {
+            try
+            {
+                if (MainWindowViewModel.deviceType == 2)
+                {
+                    progConfigDatas = GetConfigDatas(ProgChipSelect, MainWindowViewModel.productPROGModels, ProgClass.productnumberProg,
+                        ProgExternalPowerSelect, ProgCommProtocolSelect, ProgCommSpeedSelect, ProgCommResetSelect);
+                }
+                if (MainWindowViewModel.deviceType == 4)
+                {
+                    byte[] datas = GetConfigDatas(ProgrammerChipSelect, MainWindowViewModel.productProgrammerModels, ProgClass.productnumberProgrammer,
+                        ProgrammerExternalPowerSelect, ProgrammerCommProtocolSelect, ProgrammerCommSpeedSelect, ProgrammerCommResetSelect);
+                    datas[34] = (byte)ProgrammerBuzzerSelect.SelectedIndex;
+                    programmerConfigDatas = datas;
+                }
+            }
+            catch (Exception ex)
+            {
+                MainWindowViewModel.Logger.Error(ex.Message);
+            }
+        }
+
+        private byte[] GetConfigDatas(ComboBox chipSelect, List<ProductPROGModel> models, int productNumber,
+            ComboBox power, ComboBox protocol, ComboBox speed, ComboBox reset)
+        {
+            byte[] datas = new byte[35];
+            ProductPROGModel model = models.FirstOrDefault(m => m.Type.Equals(chipSelect.SelectedItem?.ToString()));
+            datas[0] = (byte)Convert.ToInt32(model?.Sequence ?? "0");
+            datas[1] = (byte)(productNumber >> 8);
+            datas[2] = (byte)productNumber;
+            datas[3] = (byte)power.SelectedIndex;
+            datas[5] = (byte)Convert.ToInt32((protocol.SelectedItem as ComboBoxItem)?.Tag ?? 0);
+            datas[6] = (byte)speed.SelectedIndex;
+            uint address = Convert.ToUInt32(productModels.BeginAddressProg, 16);
+            datas[7] = (byte)(address >> 8);
+            datas[8] = (byte)address;
+            datas[9] = (byte)(address >> 24);
+            datas[10] = (byte)(address >> 16);
+            datas[11] = (byte)Convert.ToInt32((CmbOperstion.SelectedItem as ComboBoxItem)?.Tag ?? 0);
+            if (SNenable.IsChecked == true)
+            {
+                datas[12] = 1;
+                datas[14] = Convert.ToByte(SNIncText.Text, 16);
+                uint snAddress = Convert.ToUInt32(SNaddressText.Text, 16);
+                datas[16] = (byte)(snAddress >> 8);
+                datas[17] = (byte)(snAddress >> 16);
+                datas[18] = (byte)snAddress;
+                datas[19] = (byte)(snAddress >> 24);
+                long origin = Convert.ToInt64(SNOriginText.Text, 16);
+                datas[20] = (byte)(origin >> 16);
+                datas[21] = (byte)(origin >> 8);
+                datas[22] = (byte)origin;
+                datas[23] = (byte)(origin >> 24);
+            }
+            datas[30] = (byte)(ErasePageProg.IsChecked == true ? 1 : 0);
+            int offline = OffLineNumber.IsChecked == true ? Convert.ToInt32(OffLineNumberText.Text.Trim(), 16) : 0xFFFF;
+            datas[31] = (byte)(offline >> 8);
+            datas[32] = (byte)offline;
+            datas[33] = (byte)reset.SelectedIndex;
+            return datas;
         }
         #endregion
         #region//DataOfConfig 保存编程器配置参数

@@ -115,7 +115,7 @@ namespace BrivoBex
             isRuning = isRuningAuto;
             isContinueUpdate = false;
             isCrcDownload = isCrcDownloadAuto;
-            if (DfuDevice == null && !IspDevice && !ProgDevice)
+            if (MainWindowViewModel.DfuDevice == null && !IspDevice && !ProgDevice)
             {
                 Logger.Error(FindResource("Error17"));
                 return false;
@@ -132,7 +132,7 @@ namespace BrivoBex
                 {
                     return OfflineDownOne_Auto();
                 }
-                else if (DfuDevice != null)
+                else if (MainWindowViewModel.DfuDevice != null)
                 {
                     deviceUsb.UpdateFirmWareAuto(AutoOperationFlag);
                 }
@@ -227,7 +227,7 @@ namespace BrivoBex
                         return;
                     }
                 }
-                if (DfuDevice == null && !IspDevice && !ProgDevice)
+                if (MainWindowViewModel.DfuDevice == null && !IspDevice && !ProgDevice)
                 {
                     Logger.Error(FindResource("Error17"));
                     return;
@@ -235,7 +235,7 @@ namespace BrivoBex
                 else
                 {
                     //单个设备连接
-                    if (DfuDevice != null)
+                    if (MainWindowViewModel.DfuDevice != null)
                     {
                         // Auto mode allows one device per connection type. Finding more than one
                         // disconnects and leaves auto mode.

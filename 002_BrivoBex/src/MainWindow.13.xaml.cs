@@ -14,6 +14,8 @@ using BrivoBex.ViewModels;
 using Microsoft.Win32;  //open save file using this libaray
 using Panuon.UI.Silver;
 using Panuon.UI.Silver.Core;
+using static BrivoBex.ViewModels.DownLoad;
+using static BrivoBex.ViewModels.MainWindowViewModel;
 
 namespace BrivoBex
 {

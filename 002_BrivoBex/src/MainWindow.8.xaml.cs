@@ -1,4 +1,7 @@
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.DuDefine;
+using BrivoBex.ViewModels.ProgDefine;
+using BrivoBex.ViewModels.RemoteDefine;
 using Microsoft.Win32;
 using NLog;
 using NLog.Layouts;

@@ -58,6 +58,57 @@ namespace BrivoBex
         public ViewModels.Read32BitVM Read32VM;
         public ViewModels.Read16BitVM Read16VM;
         public ViewModels.Read8BitVM Read8VM;
+        private readonly string Programmer_FW_Path = @"BrivoBex.Resources.APM32_Programmer_v0.32.bin";
+        private byte[] progConfigDatas = null;
+        private byte[] programmerConfigDatas = null;
+        /// <summary>
+        /// The pyOCD child process of the LINK mode.
+        /// </summary>
+        private Process process;
+        private string projectFolder = string.Empty;
+        private bool listflag = false;
+        private string binloadaddress = string.Empty;
+        private byte[] sendCom = null;
+        private bool isHex = true;
+        private bool isBin = false;
+        private bool MergeFileFlag = true;
+        private string MergeFileName = string.Empty;
+
+        public static readonly DependencyProperty xScaleValueProperty = DependencyProperty.Register("xScaleValue", typeof(double), typeof(MainWindow),
+            new UIPropertyMetadata(1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
+        public static readonly DependencyProperty yScaleValueProperty = DependencyProperty.Register("yScaleValue", typeof(double), typeof(MainWindow),
+            new UIPropertyMetadata(1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
+
+        #region 升级检查
+        /// <summary>
+        /// This program's version, in the form that updater.exe takes.
+        /// </summary>
+        private static string thisVersion = "1.000";
+        private static string U_Address = "http://update-server.example:803/UMServer";
+        private static string version1 = "";
+        private static CookieContainer cookieC;
+
+        /* Constant array */
+        private static short[] k1 = new short[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+        0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
+
+        /* Constant array */
+        private static short[] k2 = new short[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+        0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
+
+        private static long[] pu32_2k1 = new long[4];
+
+        /* The 128 bits subkeys */
+        private static long[] pu32_2k2 = new long[4];
+
+        /* 64 bits output */
+        private static long[] pu32_1 = new long[2];
+
+        private static long[] tempu32 = new long[4];
+        private static short incnum = 0;
+        private static long[] tempint = new long[8];
+        private static int rep = 0;
+        #endregion
         public MainWindow()
         {
             InitializeComponent();

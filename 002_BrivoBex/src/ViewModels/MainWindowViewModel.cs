@@ -49,6 +49,16 @@ namespace BrivoBex.ViewModels
         /// </summary>
         public static int deviceType = 0;
         /// <summary>
+        /// deviceType values as the merge and auto mode switches compare them: Prog is the serial
+        /// bootloader (COM), Sptc the PROG box, Programmer the Programmer.
+        /// </summary>
+        public static class DeviceType
+        {
+            public const int Prog = 0;
+            public const int Sptc = 2;
+            public const int Programmer = 4;
+        }
+        /// <summary>
         /// 文件大小
         /// </summary>
         public static int deviceFlashSize = 0;
