@@ -61,6 +61,7 @@ namespace BrivoBex
         public MainWindow()
         {
             InitializeComponent();
+            ConnectNamedElements();
 
             productModels = new ProductModel();
 
