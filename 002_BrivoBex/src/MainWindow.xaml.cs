@@ -112,6 +112,7 @@ namespace BrivoBex
         public MainWindow()
         {
             InitializeComponent();
+            ConnectNamedElements();
 
             productModels = new ProductModel();
 
