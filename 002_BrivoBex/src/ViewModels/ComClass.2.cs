@@ -335,48 +335,6 @@ namespace BrivoBex.ViewModels
         }
         #endregion
 
-        #region Calculate page number
-        public bool GetPageNumber(string add)
-        {
-            // FlashSector rows are hex strings: [0] start address, [1] page count, [2] page size.
-            if (MainWindowViewModel.FlashSector == null || MainWindowViewModel.FlashSector.Count < 1)
-            {
-                return false;
-            }
-            else
-            {
-                int allPage = 0;
-                // Pages are numbered continuously across all sectors, so the index is global
-                // rather than per sector.
-                int addr = Convert.ToInt32(add, 16);
-                for (int i = 0; i < MainWindowViewModel.FlashSector.Count; i++)
-                {
-                    int sectorSize = Convert.ToInt32(MainWindowViewModel.FlashSector[i][2], 16);
-                    int pageAddr = Convert.ToInt32(MainWindowViewModel.FlashSector[i][0], 16);
-                    for (int j = 0; j < Convert.ToInt32(MainWindowViewModel.FlashSector[i][1], 16); j++)
-                    {
-                        // pageEndAddr is inclusive, but the test below uses '<' on it, so the last
-                        // byte of each page matches none of them.
-                        int pageEndAddr = pageAddr + sectorSize - 1;
-                        if (addr >= pageAddr && addr < (pageEndAddr))
-                        {
-                            pageNumber = allPage;
-                            return true;
-                        }
-                        else
-                        {
-                            allPage = allPage + 1;
-                            // Pages are assumed to be contiguous within a sector. The next page
-                            // starts right after the previous one ends.
-                            pageAddr = pageEndAddr + 1;
-                        }
-                    }
-                }
-                return false;
-            }
-        }
-        #endregion
-
         #region write to flash
 
         #region Download
