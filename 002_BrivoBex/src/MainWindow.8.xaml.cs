@@ -723,7 +723,7 @@ namespace BrivoBex
             {
                 // This runs on the UI thread because it reads OptionByteSelect. num picks the
                 // step: 1 announces the length and 2 sends the bytes.
-                this.Dispatcher.Invoke(() => {
+                return this.Dispatcher.Invoke(() => {
 
                     if (OptionByteSelect.IsChecked == true)
                     {
