@@ -676,6 +676,7 @@ namespace BrivoBex
                     }
                 }
 
+                MainWindowViewModel.linkdata = new List<byte>();
                 foreach (string linktemp in MainWindowViewModel.linkstringdata)
                 {
                     int index = linktemp.IndexOf(':');

@@ -484,7 +484,7 @@ namespace BrivoBex.ViewModels
                 if (!isInSector)
                 {
                     pageSector = Convert.ToInt32(MainWindow.productModels.DataLengthRead, 16);
-                    startAddressPage = Convert.ToInt32(MainWindow.productModels.BeginAddress, 16);
+                    startAddressPage = Convert.ToInt32(MainWindow.productModels.ReadBeginAddress, 16);
                     pageLength = MainWindowViewModel.DfuDevice.MaxLength;
 
                     // Rounds the length up to whole words: 0x6 becomes 8, 0x8 stays.
