@@ -656,7 +656,7 @@ namespace BrivoBex
             try
             {
                 int length = Convert.ToInt32(productModels.DataLengthRead, 16);
-                uint BeginAddress = Convert.ToUInt32(productModels.BeginAddress, 16);
+                uint BeginAddress = Convert.ToUInt32(productModels.ReadBeginAddress, 16);
                 // Each dump line carries 16 bytes, so a length of 0x100 waits for 16 lines. The
                 // loop ends only when the count matches exactly, or returns null once the handler
                 // has set the list to null.

@@ -267,6 +267,8 @@ namespace BrivoBex
             //清空数据
             CommucationTypeFlag = false;
             DisConnectDfuDevice();
+            // A LINK session still open is ended as LINKConnect's disconnect branch does.
+            if (MainWindowViewModel.LinkDevice) LINKConnect();
             // The refresh goes through a new thread and Dispatcher.Invoke, so it runs on the UI
             // thread only after the current handler returns.
             new Thread(() =>

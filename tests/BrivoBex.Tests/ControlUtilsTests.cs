@@ -35,10 +35,12 @@ namespace BrivoBex.Tests
             return path;
         }
 
-        // The same image three ways: 4 bytes at 0x08000000, a 4-byte gap, 2 bytes at 0x08000008.
+        // The same image four ways: 4 bytes at 0x08000000, a 4-byte gap, 2 bytes at 0x08000008;
+        // the second s19 is two parts joined as generate_Click merges them, each with its end record.
         [Theory]
         [InlineData("a.hex", ":020000040800F2\n:0400000001020304F2\n\n:02000800AABB91\n:00000001FF\n", 0x08000000L, "01020304FFFFFFFFAABB")]
         [InlineData("a.s19", "S0030000FC\nS3090800000001020304E4\nS30708000008AABB83\nS70508000000F2\n", 0x08000000L, "01020304FFFFFFFFAABB")]
+        [InlineData("b.s19", "S3090800000001020304E4\nS70508000000F2\nS30708000008AABB83\nS70508000000F2\n", 0x08000000L, "01020304FFFFFFFFAABB")]
         [InlineData("a.BIN", "\u0001\u0002\u0003", -1L, "010203")]
         public void ReadImage_GivesTheBytesAndStartAddressToSend(string name, string text, long address, string hex)
         {

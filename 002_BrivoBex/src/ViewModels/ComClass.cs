@@ -861,9 +861,13 @@ namespace BrivoBex.ViewModels
         public void UpdateFirmWareDFU(IDictionary<string, byte[]> dataList, bool flagAuto)
         {
             // Segments are written in dictionary enumeration order, and the first failing segment
-            // stops the rest.
+            // stops the rest. The program is started once, after the last segment, since a
+            // started program ends the connection.
+            bool run = MainWindowViewModel.isRuning;
+            int left = dataList.Count;
             foreach (var item in dataList)
             {
+                MainWindowViewModel.isRuning = run && --left == 0;
                 string address = item.Key;
                 int index = address.IndexOf("-");
                 address = address.Substring(0, index);

@@ -233,7 +233,8 @@ namespace BrivoBex.ViewModels
 
         /// <summary>
         /// Motorola S-record: S1, S2 and S3 carry data under a 2, 3 or 4 byte address, S7 to S9
-        /// end the file. Count, address and data bytes sum to 0xFF minus the checksum.
+        /// end a part and are skipped, as a merged file holds one per part. Count, address and
+        /// data bytes sum to 0xFF minus the checksum.
         /// </summary>
         private static int ReadS19(string[] lines, IDictionary<long, byte[]> records)
         {
@@ -249,10 +250,6 @@ namespace BrivoBex.ViewModels
                 {
                     return 3;
                 }
-                if ("789".IndexOf(text[1]) >= 0)
-                {
-                    break;
-                }
                 if (size > 1)
                 {
                     long address = rec.Skip(1).Take(size).Aggregate(0L, (a, b) => a << 8 | b);
@@ -265,7 +262,7 @@ namespace BrivoBex.ViewModels
         /// <summary>
         /// DfuSe file: prefix "DfuSe", then per target a 274-byte "Target" prefix and elements of
         /// address, size and data (little endian). Keys are "0x&lt;address&gt;-&lt;file name&gt;", the
-        /// form UpdateFirmWareDFU takes apart. Returns 8, 9 when malformed, 1 when missing.
+        /// form UpdateFirmWareDFU takes apart. Returns 8 when loaded, 9 when malformed, 1 when missing.
         /// </summary>
         internal static int ReadDfu(string path, IDictionary<string, byte[]> files)
         {

@@ -509,7 +509,7 @@ namespace BrivoBex.ViewModels
         private bool DataForLink16Bit(byte[] bytes)
         {
             // Link-mode version of DataFor16Bit. Bytes keep their received order, so 0x12, 0x34
-            // give "1234". Row addresses start at BeginAddress rather than ReadBeginAddress.
+            // give "1234". Row addresses start at ReadBeginAddress, where Readlinkdata reads.
             try
             {
                 int count = 8;//每行指针
@@ -532,7 +532,7 @@ namespace BrivoBex.ViewModels
                 //亲求ASCII,传过去的形参是Byte[]类型传出list类型
                 List<string> Str = ControlUtils.GetASCII(bytes);
                 //起始字节转差
-                int bitAddress = System.Convert.ToInt32(MainWindow.productModels.BeginAddress, 16);
+                int bitAddress = System.Convert.ToInt32(MainWindow.productModels.ReadBeginAddress, 16);
                 for (int i = 0; i < listData.Count; i += count)
                 {
                     Read16Model model = new Read16Model()

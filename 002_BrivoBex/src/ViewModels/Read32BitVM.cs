@@ -473,8 +473,8 @@ namespace BrivoBex.ViewModels
         private bool DataForLink32Bit(byte[] bytes)
         {
             // Link-mode version of DataFor32Bit. Bytes keep their received order, so 0x12, 0x34,
-            // 0x56, 0x78 give "12345678". Row addresses start at BeginAddress rather than
-            // ReadBeginAddress. Unlike DataForLink16Bit, the cells are not swapped.
+            // 0x56, 0x78 give "12345678". Row addresses start at ReadBeginAddress, where
+            // Readlinkdata reads. Unlike DataForLink16Bit, the cells are not swapped.
             try
             {
                 int count = 4;//每行指针
@@ -508,7 +508,7 @@ namespace BrivoBex.ViewModels
                 //亲求ASCII,传过去的形参是Byte[]类型传出list类型
                 List<string> Str = ControlUtils.GetASCII(bytes);
                 //起始字节转差
-                int bitAddress = System.Convert.ToInt32(MainWindow.productModels.BeginAddress, 16);
+                int bitAddress = System.Convert.ToInt32(MainWindow.productModels.ReadBeginAddress, 16);
                 for (int i = 0; i < listData.Count; i += count)
                 {
                     Read32Model model = new Read32Model()

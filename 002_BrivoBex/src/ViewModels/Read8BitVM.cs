@@ -522,9 +522,9 @@ namespace BrivoBex.ViewModels
                 int pars = 16;
                 int indes = 0;
                 var str = ControlUtils.GetASCII(bytes);
-                // Row addresses here start from BeginAddress, not from ReadBeginAddress as in
-                // DataFor8Bit. They still advance by 16 per row.
-                int str_address = Convert.ToInt32(MainWindow.productModels.BeginAddress, 16);
+                // Row addresses start from ReadBeginAddress, as in DataFor8Bit, and advance by 16
+                // per row.
+                int str_address = Convert.ToInt32(MainWindow.productModels.ReadBeginAddress, 16);
                 for (int index = 0; index < bytes.Length; index += pars)
                 {
                     Read8Model model = new Read8Model()

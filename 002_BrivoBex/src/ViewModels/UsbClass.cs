@@ -379,7 +379,7 @@ namespace BrivoBex.ViewModels
 
         /// <summary>
         /// Changes one data word. If address falls in a FlashSector page, that whole page is read,
-        /// patched, erased and rewritten; otherwise DataLengthRead bytes from BeginAddress are
+        /// patched, erased and rewritten; otherwise DataLengthRead bytes from ReadBeginAddress are
         /// read, patched and rewritten without erase. Any exception, a hex parse failure included,
         /// returns false.
         /// </summary>
@@ -811,9 +811,13 @@ namespace BrivoBex.ViewModels
             // Keys look like "0x8000000-app.bin": the text before the first '-', minus its two
             // leading characters and padded to eight digits, gives "0x08000000". A key without '-'
             // throws. Entries go in dictionary order, the first failure stops the loop, and
-            // earlier entries stay written.
+            // earlier entries stay written. The program is started once, after the last entry,
+            // since a started program ends the connection.
+            bool run = MainWindowViewModel.isRuning;
+            int left = dataList.Count;
             foreach (var item in dataList)
             {
+                MainWindowViewModel.isRuning = run && --left == 0;
                 string key = item.Key;
                 int index = key.IndexOf("-");
                 key = key.Substring(0, index);
