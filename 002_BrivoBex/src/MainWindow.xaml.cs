@@ -126,13 +126,13 @@ namespace BrivoBex
 
             if ((systemwidth < 1320) || (systemheigtht < 780))
             {
-                // On a screen smaller than 1320x780 both sides scale by the square of the screen
-                // ratio, e.g. a 1280-wide screen gives 1280 * (1280/1320) ≈ 1241, so the window
-                // stays inside the screen.
+                // On a screen smaller than 1320x780 a short side scales by the square of the screen
+                // ratio, e.g. a 1280-wide screen gives 1280 * (1280/1320) ≈ 1241, and a side that
+                // is not short keeps its size, so the window stays inside the screen.
                 double widthRate = systemwidth / 1320;
                 double heightRate = systemheigtht / 780;
-                this.Width = systemwidth * widthRate;
-                this.Height = systemheigtht * heightRate;
+                this.Width = Math.Min(this.Width, systemwidth * widthRate);
+                this.Height = Math.Min(this.Height, systemheigtht * heightRate);
             }
             this.MinWidth = this.Width;
             // The minimum size is locked to the starting size, so the window can grow but never
