@@ -6,6 +6,7 @@ using System.Text;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace updater
 {
@@ -90,6 +91,7 @@ namespace updater
                 destinationDir = SysDirectory + @"\BrivoBex";
                 if (!CopyFilesToDestination(destinationDir, SysDirectory))
                 {
+                    CopyFilesToDestination(SysDirectory + @"\BrivoBex0", SysDirectory);
                     RecoverProg();
                     return;
                 }
@@ -295,7 +297,7 @@ namespace updater
                     {
                         version1 = version1.Substring(0, j);
 
-                        if (String.Compare(version1, thisVersion) > 0)
+                        if (CompareVersion(version1, thisVersion) > 0)
                         {
                             i = data.IndexOf("md5program");
 
@@ -337,6 +339,17 @@ namespace updater
             {
                 return false;
             }
+        }
+
+        private static int CompareVersion(string a, string b)
+        {
+            decimal da, db;
+            if (decimal.TryParse(a, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out da)
+                && decimal.TryParse(b, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out db))
+            {
+                return da.CompareTo(db);
+            }
+            return String.Compare(a, b);
         }
 
         private static void ini(char[] data)

@@ -23,15 +23,17 @@ namespace BrivoBex.Tests
             }
         }
 
-        [Fact]
-        public void UpdateReplacesProgramWithNewerPackage()
+        [Theory]
+        [InlineData("1.000", "1.001")]
+        [InlineData("9.999", "10.000")] // newer as a number, though not as text
+        public void UpdateReplacesProgramWithNewerPackage(string installed, string served)
         {
             using (var s = new Scratch())
             {
                 Scratch.Program(s.App(""), "old");
                 s.Package("new");
-                s.Serve("1.001");
-                Assert.Contains("Program update success!", s.Updater("1.000"));
+                s.Serve(served);
+                Assert.Contains("Program update success!", s.Updater(installed));
                 s.AssertInstalled("new");
             }
         }
