@@ -657,16 +657,16 @@ namespace BrivoBex
             {
                 int length = Convert.ToInt32(productModels.DataLengthRead, 16);
                 uint BeginAddress = Convert.ToUInt32(productModels.ReadBeginAddress, 16);
-                // Each dump line carries 16 bytes, so a length of 0x100 waits for 16 lines. The
-                // loop ends only when the count matches exactly, or returns null once the handler
+                // Each dump line carries up to 16 bytes, so a length of 0x100 waits for 16 lines.
+                // The loop ends once enough lines have arrived, or returns null once the handler
                 // has set the list to null.
-                int count = length / 16;
+                int count = (length + 15) / 16;
                 float percent = ControlUtils.PercentCount(count, 50);
                 while (true)
                 {
                     List<string> current = MainWindowViewModel.linkstringdata;
                     if (current == null) { return null; }
-                    if (current.Count == count)
+                    if (current.Count >= count)
                     { break; }
                     else
                     {
