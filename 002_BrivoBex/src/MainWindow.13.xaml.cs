@@ -188,11 +188,10 @@ namespace BrivoBex
                 // text boxes. HEX and S-record output takes them from the parsed files.
                 if (fileExtension.Equals(".bin", StringComparison.OrdinalIgnoreCase))
                 {
-                    // The first two characters are dropped, so the box text is expected to start
-                    // with a two-character prefix. Text shorter than two characters throws here,
-                    // and non-hex text throws too.
-                    addr1 = Convert.ToInt32(MergeFilePathUpdateText0.Text.Substring(2), 16);
-                    addr2 = Convert.ToInt32(MergeFilePathUpdateText1.Text.Substring(2), 16);
+                    // The box text is read as hex, with or without a "0x" prefix. Non-hex text
+                    // throws here.
+                    addr1 = Convert.ToInt32(MergeFilePathUpdateText0.Text, 16);
+                    addr2 = Convert.ToInt32(MergeFilePathUpdateText1.Text, 16);
                 }
                 else
                 {
