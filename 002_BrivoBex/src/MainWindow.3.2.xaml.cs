@@ -511,6 +511,8 @@ namespace BrivoBex
                 int tempValue = 0x00;
                 int wrpNum = 0x00;
                 CheckBoxOptionModel tempModel = null;
+                try
+                {
                 if (MainWindowViewModel.productOptionBytes != null && MainWindowViewModel.productOptionBytes.Count > 0 && MainWindowViewModel.OptionBytes != null && MainWindowViewModel.OptionBytes.Length > 0)
                 {
                     foreach (CheckBoxOptionModel cbm in MainWindowViewModel.productOptionBytes)
@@ -749,9 +751,13 @@ namespace BrivoBex
                 {
                     MainWindowViewModel.Logger.Error(FindResource("Error27"));
                 }
-                productModels.UserConfigList = vmUserConfig;
-                productModels.UserF003ConfigList = vmF003UserConfig;
-                productModels.WriteProtectList = vmWRP;
+                }
+                finally
+                {
+                    productModels.UserConfigList = vmUserConfig;
+                    productModels.UserF003ConfigList = vmF003UserConfig;
+                    productModels.WriteProtectList = vmWRP;
+                }
             }));
         }
 
