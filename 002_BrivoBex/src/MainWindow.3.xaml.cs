@@ -448,6 +448,8 @@ namespace BrivoBex
             productModels.WriteProtectList = null;
             this.Dispatcher.Invoke(() => 
             {
+                try
+                {
                 int tempInt = 0;
                 int wrLength = 0;
                 CheckBoxOptionModel temp8 = null;
@@ -762,10 +764,14 @@ namespace BrivoBex
                 {
                     MainWindowViewModel.Logger.Error(this.FindResource("Error27"));
                 }
-                productModels.UserConfigList = vmUserConfig;
-                productModels.UserF003ConfigList = vmF003UserConfig;
-                productModels.UserKeyConfigList = vmKeyUserConfig;
-                productModels.WriteProtectList = vmWRP;
+                }
+                finally
+                {
+                    productModels.UserConfigList = vmUserConfig;
+                    productModels.UserF003ConfigList = vmF003UserConfig;
+                    productModels.UserKeyConfigList = vmKeyUserConfig;
+                    productModels.WriteProtectList = vmWRP;
+                }
             });
         }
 
