@@ -201,8 +201,8 @@ namespace BrivoBex
         /// </summary>
         void SaveFile()
         {
-            // Every failure is swallowed, and then saveFile stays true. The next 8-bit read would
-            // then try to save again.
+            // A failure is logged, and the submit command and save state are put back as on
+            // success, so the next 8-bit read does not try to save again.
             try
             {
                 // Datas holds the raw bytes of the last read. It is written as-is with no header.
@@ -219,7 +219,14 @@ namespace BrivoBex
                 dc = null;
                 saveFile = false;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MainWindowViewModel.Logger.Error(ex.Message);
+                productModels.SubmitCommand = dc;
+                saveFileName = string.Empty;
+                dc = null;
+                saveFile = false;
+            }
         }
 
         private void SaveBtnReadText_Click(object sender, RoutedEventArgs e)
