@@ -268,8 +268,8 @@ namespace BrivoBex
         }
         /// <summary>
         /// Writes the whole productModels.Datas buffer to saveFileName; reached from ErrorHandle
-        /// when the 8-bit read for a pending save completes. Any exception is swallowed without
-        /// logging.
+        /// when the 8-bit read for a pending save completes. Any exception is logged and the save
+        /// state is cleared.
         /// </summary>
         void SaveFile()
         {
@@ -290,8 +290,13 @@ namespace BrivoBex
                 saveFile = false;
                 
             }
-            catch 
+            catch (Exception ex)
             {
+                MainWindowViewModel.Logger.Error(ex.Message);
+                productModels.SubmitCommand = dc;
+                saveFileName = string.Empty;
+                dc = null;
+                saveFile = false;
             }
         }
 
@@ -354,6 +359,10 @@ namespace BrivoBex
 
         private void DgReadData_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             var editingElement = e.EditingElement as TextBox;
             string inputText = editingElement.Text.Trim();
             int ints;
