@@ -278,7 +278,16 @@ namespace BrivoBex
                 MainWindowViewModel.Logger.Error(FindResource("Warn10"));
                 return new byte[] { };
             }
-            int startAddress = Convert.ToInt32(productModels.BeginAddressProg, 16);
+            int startAddress;
+            try
+            {
+                startAddress = Convert.ToInt32(productModels.BeginAddressProg, 16);
+            }
+            catch (Exception ex)
+            {
+                MainWindowViewModel.Logger.Error(ex.Message);
+                return new byte[] { };
+            }
             // The start address must be word (4-byte) aligned, e.g. 0x08000002 is rejected.
             if (startAddress % 4 != 0)
             {
@@ -814,7 +823,7 @@ namespace BrivoBex
                 models = new List<MultiDataModel>();
                 int StartAddress = 0, EndAddress = 0;
                 // In page-erase mode, each following segment whose start shares a flash sector
-                // with the previous segment's start gets 2, so that sector is not erased again and
+                // with the previous segment's last byte gets 2, so that sector is not erased again and
                 // the previous data survives. Otherwise it gets 1.
                 for (int i = 0; i < productModels.MultiDataList.Count - 1; i++)
                 {
@@ -823,7 +832,7 @@ namespace BrivoBex
                     {
                         if (item1.Number == i)
                         {
-                            StartAddress = Convert.ToInt32(item1.Address, 16);
+                            StartAddress = Convert.ToInt32(item1.Address, 16) + item1.Length - 1;
                             if (i == 0)
                             {
                                 MultiDataModel FirstData = item1;
@@ -838,6 +847,7 @@ namespace BrivoBex
                             break;
                         }
                     }
+                    data.EarseFlag = 1;
                     for (int j = 0; j < MainWindowViewModel.FlashSector.Count; j++)
                     {
                         // FlashSector rows are hex strings: [0] base address, [1] sector count,
@@ -858,14 +868,14 @@ namespace BrivoBex
                                 {
                                     data.EarseFlag = 1;
                                 }
-                                // Only segments whose predecessor's start falls inside some listed
-                                // sector are added; others drop out of the rebuilt list.
-                                models.Add(data);
                                 break;
                             }
                             start = end;
                         }
                     }
+                    // Every following segment is added, whether or not a listed sector holds
+                    // its predecessor's end.
+                    models.Add(data);
                 }
                 productModels.MultiDataList = models;
             }
