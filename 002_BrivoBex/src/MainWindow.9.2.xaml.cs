@@ -791,12 +791,14 @@ namespace BrivoBex
                 int hextemp = Convert.ToInt32(AutoTxtStartAddressUpdateText.Text, 16);
                 if (hextemp % 4 != 0)
                 {
+                    StartAddressResult = 2;
                     MainWindowViewModel.Logger.Error($"{this.FindResource("Error33")}");
                     return;
                 }
             }
             catch
             {
+                StartAddressResult = 2;
                 MainWindowViewModel.Logger.Error($"{this.FindResource("Error3")}");
                 return;
             }
