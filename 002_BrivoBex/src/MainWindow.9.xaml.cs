@@ -903,7 +903,7 @@ namespace BrivoBex
                     {
                         if (models.Number == i)
                         {
-                            address2temp = Convert.ToInt32(models.Address, 16);
+                            address2temp = Convert.ToInt32(models.Address, 16) + models.Length - 1;
                             if (i == 0)
                             {
                                 //0,进行擦除
@@ -924,6 +924,7 @@ namespace BrivoBex
                     // Each FlashSector row holds, as hex text, a start address, a sector count and
                     // a sector size. The sectors of a row are walked one after another from its
                     // start.
+                    datalistmodel.EarseFlag = 1;
                     for (int l = 0; l < MainWindowViewModel.FlashSector.Count; l++)
                     {
                         var singlelength = Convert.ToInt32(MainWindowViewModel.FlashSector[l][2], 16);
@@ -933,10 +934,11 @@ namespace BrivoBex
                             var flashtoAddress = flashfromAddress + singlelength;
                             if (address2temp >= flashfromAddress && address2temp < flashtoAddress)
                             {
-                                // Only start addresses are compared. With 0x800-byte sectors from
-                                // 0x08000000, an image at 0x08000400 following one at 0x08000000
-                                // shares that sector and gets flag 2, while one at 0x08000800 gets
-                                // flag 1.
+                                // The last byte of the previous image is compared with the next
+                                // start. With 0x800-byte sectors from 0x08000000, an image at
+                                // 0x08000400 following one that ends below it in that sector
+                                // shares the sector and gets flag 2, while one at 0x08000800 after
+                                // an image ending at 0x080007FF gets flag 1.
                                 if (address1temp >= flashfromAddress && address1temp < flashtoAddress)
                                 {
                                     datalistmodel.EarseFlag = 2;
@@ -945,12 +947,12 @@ namespace BrivoBex
                                 {
                                     datalistmodel.EarseFlag = 1;
                                 }
-                                datalist.Add(datalistmodel);
                                 break;
                             }
                             flashfromAddress = flashtoAddress;
                         }
                     }
+                    datalist.Add(datalistmodel);
                 }
                 productModels.MultiDataList = datalist;
             }
