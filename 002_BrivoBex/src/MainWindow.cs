@@ -534,6 +534,7 @@ namespace BrivoBex
                             var chipNames = from elet in ele.Elements() select elet;
                             foreach (XElement chipName in chipNames)
                             {
+                                Chip = new CoordsChip();
                                 Chip.Name = chipName.Name.ToString();
                                 Chip.Index = chipName.Value;
                                 productIter.Chips.Add(Chip);
@@ -604,6 +605,7 @@ namespace BrivoBex
                             var chipNames = from elet in ele.Elements() select elet;
                             foreach (XElement chipName in chipNames)
                             {
+                                Chip = new CoordsChip();
                                 Chip.Name = chipName.Name.ToString();
                                 Chip.Index = chipName.Value;
                                 productIter.Chips.Add(Chip);
@@ -673,6 +675,7 @@ namespace BrivoBex
                             var chipNames = from elet in ele.Elements() select elet;
                             foreach (XElement chipName in chipNames)
                             {
+                                Chip = new CoordsChip();
                                 Chip.Name = chipName.Name.ToString();
                                 Chip.Index = chipName.Value;
                                 productIter.Chips.Add(Chip);
