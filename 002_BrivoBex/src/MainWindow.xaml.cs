@@ -394,7 +394,7 @@ namespace BrivoBex
                             return;
                         }
                         rempdata = rempdata.Substring(0, index1); 
-                        var r = MessageBox.Show(this.FindResource("Info34").ToString(), this.FindResource("Info35").ToString(), MessageBoxButton.YesNo);
+                        var r = Dispatcher.Invoke(() => MessageBox.Show(this.FindResource("Info34").ToString(), this.FindResource("Info35").ToString(), MessageBoxButton.YesNo));
                         if (r == MessageBoxResult.Yes)
                         {
                             if (File.Exists(SysDirectory + @"\updater.exe"))
