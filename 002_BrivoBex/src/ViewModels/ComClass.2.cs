@@ -294,13 +294,25 @@ namespace BrivoBex.ViewModels
                 StartAddress[1] = (byte)((pAddress >> 16) & 0xFF);
                 StartAddress[2] = (byte)((pAddress >> 8) & 0xFF);
                 StartAddress[3] = (byte)(pAddress & 0xFF);
-                // number is cast to byte for the native call, so values above 255 wrap. Callers
-                // keep it within IspDataLength.
+                // The read is split into packets of at most IspDataLength bytes, each sent with
+                // its own address, so every native call gets a count that fits in a byte.
                 byte[] iMem = new byte[number];
-                if (Isp_ReadData(StartAddress, iMem, (Byte)number))
+                for (int offset = 0; offset < number; offset += MainWindowViewModel.IspDataLength)
                 {
-                    return iMem;
+                    int chunkLen = Math.Min(MainWindowViewModel.IspDataLength, number - offset);
+                    int chunkAddress = pAddress + offset;
+                    StartAddress[0] = (byte)((chunkAddress >> 24) & 0xFF);
+                    StartAddress[1] = (byte)((chunkAddress >> 16) & 0xFF);
+                    StartAddress[2] = (byte)((chunkAddress >> 8) & 0xFF);
+                    StartAddress[3] = (byte)(chunkAddress & 0xFF);
+                    byte[] chunk = new byte[chunkLen];
+                    if (!Isp_ReadData(StartAddress, chunk, (Byte)chunkLen))
+                    {
+                        return new byte[0];
+                    }
+                    Array.Copy(chunk, 0, iMem, offset, chunkLen);
                 }
+                return iMem;
             }
             catch
             {
@@ -641,7 +653,7 @@ namespace BrivoBex.ViewModels
                         }
                     }
                     //go
-                    int result = Isp_WriteDatas(MainWindow.productModels.BeginAddress, data, returnData, flashAssignment, downloadLength, MainWindowViewModel.IspDataLength, IMax, ifFlash, MainWindowViewModel.isCheck);
+                    int result = Isp_WriteDatas(tempAddress, data, returnData, flashAssignment, downloadLength, MainWindowViewModel.IspDataLength, IMax, ifFlash, MainWindowViewModel.isCheck);
                     if (result != 0)
                     {
                         MainWindowViewModel.UpdateErrorResult = result;
