@@ -758,6 +758,12 @@ namespace BrivoBex.ViewModels
                             }
                             result1 = IspErase_M_Ex(erasebyte, (byte)(tempLength * 2));
                         }
+                        if (!result1)
+                        {
+                            MainWindowViewModel.UpdateErrorResult = 7;
+                            UpdateEvent?.Invoke();
+                            return false;
+                        }
                     }
                     else
                     {
