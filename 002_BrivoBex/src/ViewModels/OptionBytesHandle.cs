@@ -204,16 +204,8 @@ namespace BrivoBex.ViewModels
             int length = (int)Math.Ceiling(width / 8.0); //字节长度   48个bit 6个字节
             int w;
             int tempW = width;
-            int tempoffset = offset;
             for (int i = 0; i < length; i++)
             {
-                // The shift discards the bits below the field in the first byte only. After
-                // padding to 8 digits and reversing, tempvalue[ii] is bit ii of the shifted byte.
-                string tempvalue = Convert.ToString(MainWindowViewModel.OptionBytes[index + i] >> tempoffset, 2).PadLeft(8, '0');
-                tempvalue = ReserverStr(tempvalue);
-                // Bytes after the first are read from bit 0.
-                tempoffset = 0;
-
                 // Full bytes take 8 bits; the last takes the remainder. Width 12 reads 8 and then
                 // 4 bits.
                 if (tempW > 8)  //下个字节还有bit位数
@@ -228,8 +220,10 @@ namespace BrivoBex.ViewModels
 
                 for (int ii = 0; ii < w; ii++)
                 {
-                    // A cleared bit marks its sector as protected.
-                    if (!tempvalue[ii].ToString().Equals("1"))
+                    // Bit i * 8 + ii of the field lies offset bits on from bit 0 of byte index,
+                    // so a field can run on into the next option byte. A cleared bit marks its
+                    // sector as protected.
+                    if (((MainWindowViewModel.OptionBytes[index + (offset + i * 8 + ii) / 8] >> ((offset + i * 8 + ii) % 8)) & 0x01) != 1)
                     {
                         MainWindowViewModel.WriteProtect++;
                         MainWindowViewModel.WriteProtectSector.Add(MainWindowViewModel.CountFlashSector);
@@ -253,14 +247,10 @@ namespace BrivoBex.ViewModels
             int length = (int)Math.Ceiling(width / 8.0); //字节长度   48个bit 6个字节
             int w;
             int tempW = width;
-            int tempoffset = offset;
             for (int i = 0; i < length; i++)
             {
                 // Same walk as WriteProtect, but the protected value comes from configuration
                 // instead of being fixed at 0.
-                byte OptionValue = (byte)(MainWindowViewModel.OptionBytes[index + i] >> tempoffset);
-                tempoffset = 0;
-
                 if (tempW > 8)  //下个字节还有bit位数
                 {
                     w = 8;
@@ -273,7 +263,7 @@ namespace BrivoBex.ViewModels
 
                 for (int ii = 0; ii < w; ii++)
                 {
-                    int a = (OptionValue >> ii) & 0x01;
+                    int a = (MainWindowViewModel.OptionBytes[index + (offset + i * 8 + ii) / 8] >> ((offset + i * 8 + ii) % 8)) & 0x01;
                     // A bit that differs from flagvalue (the entry's CheckValue) counts as
                     // protected.
                     if (a != flagvalue)
