@@ -126,8 +126,14 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-                // Any exception, such as a bad hex string or a link failure, ends the read without
-                // raising an event, so the last reported code stays in place.
+                // Any exception, such as a bad hex string or a link failure, ends the read and is
+                // reported as a failed read with code 3.
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
@@ -218,6 +224,12 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
