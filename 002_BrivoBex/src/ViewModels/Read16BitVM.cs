@@ -102,8 +102,8 @@ namespace BrivoBex.ViewModels
         /// <summary>
         /// Programmer read. The whole length is fetched in one call, with no chunking or progress
         /// steps. Both fields are parsed as hexadecimal, and Convert with base 16 accepts a leading
-        /// "0x", so "0x0400" gives 1024. Any exception ends the method in the empty catch and
-        /// raises no ErrorEvent.
+        /// "0x", so "0x0400" gives 1024. Any exception ends the method in the catch, which raises
+        /// code 3.
         /// </summary>
         private void SetDataGridProg()
         {
@@ -134,7 +134,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
         /// <summary>
@@ -217,7 +218,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -240,7 +242,7 @@ namespace BrivoBex.ViewModels
                     if (count == 1)
                     {
                         // This path has no per-chunk empty check. A null chunk makes AddRange
-                        // throw, and the method ends in the catch without raising ErrorEvent.
+                        // throw, and the method ends in the catch, which raises code 3.
                         bytes.AddRange(MainWindowViewModel.deviceUsb.Dfu_Read(beginAddress, length));
                     }
                     else if (i == count - 1)
@@ -282,7 +284,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
         /// <summary>
@@ -317,7 +320,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -558,7 +562,7 @@ namespace BrivoBex.ViewModels
 
                     // Within each pair of words the cells are swapped: Data0 shows word i + 1 and
                     // Data2 shows word i, and the later pairs follow the same pattern.
-                    model.Data0 = listData[i + 1];
+                    model.Data0 = i + 1 < listData.Count ? listData[i + 1] : listData[i];
                     if (i + 1 >= bytes.Length || i + 1 > listData.Count - 1)
                     {
                         MainWindowViewModel.DataListRead16Model.Add(model);
@@ -572,7 +576,7 @@ namespace BrivoBex.ViewModels
                         return true;
                     }
 
-                    model.Data4 = listData[i + 3];
+                    model.Data4 = i + 3 < listData.Count ? listData[i + 3] : listData[i + 2];
                     if (i + 3 >= bytes.Length || i + 3 > listData.Count - 1)
                     {
                         MainWindowViewModel.DataListRead16Model.Add(model);
@@ -586,7 +590,7 @@ namespace BrivoBex.ViewModels
                         return true;
                     }
 
-                    model.Data8 = listData[i + 5];
+                    model.Data8 = i + 5 < listData.Count ? listData[i + 5] : listData[i + 4];
                     if (i + 5 >= bytes.Length || i + 5 > listData.Count - 1)
                     {
                         MainWindowViewModel.DataListRead16Model.Add(model);
@@ -599,8 +603,8 @@ namespace BrivoBex.ViewModels
                         MainWindowViewModel.DataListRead16Model.Add(model);
                         return true;
                     }
-                    model.DataC = listData[i + 7];
-                    if (i + 3 >= bytes.Length || i + 3 > listData.Count - 1)
+                    model.DataC = i + 7 < listData.Count ? listData[i + 7] : listData[i + 6];
+                    if (i + 7 >= bytes.Length || i + 7 > listData.Count - 1)
                     {
                         MainWindowViewModel.DataListRead16Model.Add(model);
                         return true;
