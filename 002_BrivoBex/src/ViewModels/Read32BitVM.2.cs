@@ -115,7 +115,13 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-                // Exceptions end the read silently, so the last reported code stays shown.
+                // Exceptions end the read and are reported as a read failure.
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
@@ -198,6 +204,12 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
@@ -266,6 +278,12 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
