@@ -101,8 +101,8 @@ namespace BrivoBex.ViewModels
             try
             {
                 // Both fields are hex, and Convert with base 16 accepts a leading "0x". The whole
-                // length is read in one call. Any exception ends in the empty catch without
-                // raising ErrorEvent.
+                // length is read in one call. Any exception ends in the catch, which raises
+                // code 3.
                 int length = System.Convert.ToInt32(MainWindow.productModels.DataLengthRead, 16);
                 uint beginAddress = System.Convert.ToUInt32(MainWindow.productModels.ReadBeginAddress, 16);
                 var bytes = MainWindowViewModel.deviceProg.ReadOnlineData(beginAddress, length);
@@ -126,7 +126,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -200,7 +201,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -223,7 +225,7 @@ namespace BrivoBex.ViewModels
                     if (count == 1)
                     {
                         // There is no per-chunk empty check here. A null chunk makes AddRange
-                        // throw, and the method ends in the catch without raising ErrorEvent.
+                        // throw, and the method ends in the catch, which raises code 3.
                         bytes.AddRange(MainWindowViewModel.deviceUsb.Dfu_Read(beginAddress, length));
                     }
                     else if (i == count - 1)
@@ -264,7 +266,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
         /// <summary>
