@@ -101,8 +101,8 @@ namespace BrivoBex.ViewModels
 
         private void SetDataGridProg()
         {
-            // Any exception, including a bad hex string or a device failure, is swallowed here. No
-            // error code is raised for it.
+            // Any exception, including a bad hex string or a device failure, is reported here as
+            // error 3.
             try
             {
                 // The length and start address are parsed as hex. The programmer path reads
@@ -144,6 +144,11 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
             }
         }
         private void SetDataGrid_Isp()
@@ -234,6 +239,11 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
             }
         }
         private void SetDataGrid()
@@ -268,8 +278,7 @@ namespace BrivoBex.ViewModels
                         }
                     }
                     // Unlike the ISP path, a null or empty chunk is not checked here. A null chunk
-                    // makes AddRange throw, and the empty catch then ends the read with no error
-                    // raised.
+                    // makes AddRange throw, and the catch then ends the read with error 3.
                     int add = Convert.ToInt32(beginAdress, 16);
                     add += (int)MainWindowViewModel.DfuDevice.MaxLength;//地址加最大字节数
                     beginAdress = add.ToString("X");//变换为字符串，供下次能够使用
@@ -303,6 +312,11 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
             }
         }
 
