@@ -379,7 +379,7 @@ namespace BrivoBex
                     }
                     version1 = version1.Substring(0, index1);
 
-                    if (string.Compare(version1, thisVersion) > 0)
+                    if (decimal.Parse(version1, CultureInfo.InvariantCulture) > decimal.Parse(thisVersion, CultureInfo.InvariantCulture))
                     {
                         ks = resultData.IndexOf("md5program");
                         if (ks == -1)
