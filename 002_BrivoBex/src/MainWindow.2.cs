@@ -860,8 +860,8 @@ namespace BrivoBex {
 
         /// <summary>
         /// Returns the data to send, or logs and returns an empty array when there is no file, no
-        /// device, a start address that is not a multiple of 4 or that IsDflashCheck rejects, or an
-        /// aligned length that DataLengthRight changes or zeroes.
+        /// device, a start address that is not hex, not a multiple of 4 or that IsDflashCheck
+        /// rejects, or an aligned length that DataLengthRight changes or zeroes.
         /// </summary>
         private byte[] ProgOperationData()
         {
@@ -877,7 +877,16 @@ namespace BrivoBex {
                 return new byte[0];
             }
 
-            int StartAddressNumer = Convert.ToInt32(productModels.BeginAddressProg, 16);
+            int StartAddressNumer;
+            try
+            {
+                StartAddressNumer = Convert.ToInt32(productModels.BeginAddressProg, 16);
+            }
+            catch (Exception ex)
+            {
+                BrivoBex.ViewModels.MainWindowViewModel.Logger.Error(ex.Message);
+                return new byte[0];
+            }
             if (StartAddressNumer % 4 != 0)
             {
                 ProgFilePathUpdateText0.Foreground = Brushes.Red;
