@@ -339,12 +339,14 @@ namespace BrivoBex
                 // 0x08000002 is rejected.
                 if (StartAddressUpdateTextNum % 4 != 0)
                 {
+                    StartAddressResult = 2;
                     Logger.Error(FindResource("Error33"));
                     return;
                 }
             }
             catch
             {
+                StartAddressResult = 2;
                 Logger.Error(FindResource("Error3"));
                 return;
             }
