@@ -299,7 +299,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
-
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 

@@ -120,6 +120,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -198,6 +200,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -258,6 +262,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
@@ -292,6 +298,8 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                ErrorEvent?.Invoke();
             }
         }
 
