@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using Microsoft.Win32;
 using Panuon.UI.Silver;
 using System.Collections.Concurrent;
@@ -203,12 +204,12 @@ namespace BrivoBex
             String selectitem = String.Empty;
             // Device types 2 and 4 use different chip lists and config builders. Any other type
             // leaves progConfig null and fails below with Error38.
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 selectitem = ProgChipSelect.SelectedItem.ToString();
                 progConfig = SetProgCfgCmd(ProgClass.onlineFlag, 0);
             }
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                 progConfig = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);
@@ -333,12 +334,12 @@ namespace BrivoBex
             WriteConfigOnly = false;
             byte[] progConfig = null;
             string selectitem = string.Empty;
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 selectitem = ProgChipSelect.SelectedItem.ToString();
                 progConfig = SetProgCfgCmd(ProgClass.onlineFlag, 0);
             }
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                 progConfig = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);
@@ -542,12 +543,12 @@ namespace BrivoBex
         {
             try
             {
-                if (MainWindowViewModel.deviceType == 2)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
                 {
                     progConfigDatas = GetConfigDatas(ProgChipSelect, MainWindowViewModel.productPROGModels, ProgClass.productnumberProg,
                         ProgExternalPowerSelect, ProgCommProtocolSelect, ProgCommSpeedSelect, ProgCommResetSelect);
                 }
-                if (MainWindowViewModel.deviceType == 4)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 {
                     byte[] datas = GetConfigDatas(ProgrammerChipSelect, MainWindowViewModel.productProgrammerModels, ProgClass.productnumberProgrammer,
                         ProgrammerExternalPowerSelect, ProgrammerCommProtocolSelect, ProgrammerCommSpeedSelect, ProgrammerCommResetSelect);
@@ -636,13 +637,13 @@ namespace BrivoBex
                 // null, Array.Copy throws and the method returns null.
                 if (progConfigDatas == null)
                 {
-                    MainWindowViewModel.deviceType = 2;
+                    MainWindowViewModel.deviceType = (int)EDeviceType.Socket;
                     SaveProgConfig();
                     Array.Copy(progConfigDatas, 0, btTempConfigData, 0, 35);
                 }
                 if (programmerConfigDatas == null)
                 {
-                    MainWindowViewModel.deviceType = 4;
+                    MainWindowViewModel.deviceType = (int)EDeviceType.Programmer;
                     SaveProgConfig();
                     Array.Copy(programmerConfigDatas, 0, btTempConfigData, 35, 35);
                 }
@@ -765,7 +766,7 @@ namespace BrivoBex
             {
                 return;
             }
-            if (TabControl_Operation.SelectedItem == ReadText_Tab && (MainWindowViewModel.deviceType == 2 || MainWindowViewModel.deviceType == 4))
+            if (TabControl_Operation.SelectedItem == ReadText_Tab && (MainWindowViewModel.deviceType == (int)EDeviceType.Socket || MainWindowViewModel.deviceType == (int)EDeviceType.Programmer))
             {
                 // The 50 ms sleep blocks the UI thread. The radio update then runs as a separate
                 // dispatcher call, after this handler has returned.
@@ -985,7 +986,7 @@ namespace BrivoBex
 
                 // For device types 2 and 4 the connect button stays disabled after leaving auto
                 // mode.
-                if (MainWindowViewModel.deviceType == 2 || MainWindowViewModel.deviceType == 4)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket || MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 {
                     UpdateText_Tab.Visibility = Visibility.Hidden;
                     if (ProgClass.W_Option)

@@ -16,6 +16,7 @@ using System.Windows.Shell;
 using System.Windows.Interop;
 using System.Windows.Documents;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using System.Windows.Media.Animation;
 using System.Windows.Automation.Provider;
 using System.Runtime.CompilerServices;
@@ -316,12 +317,12 @@ namespace BrivoBex
             // cmd null.
             Dispatcher.Invoke(() =>
             {
-                if (MainWindowViewModel.deviceType == 2)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
                 {
                     selectitem = ProgChipSelect.SelectedItem.ToString();
                     cmd = SetProgCfgCmd(ProgClass.onlineFlag, 0);
                 }
-                if (MainWindowViewModel.deviceType == 4)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 {
                     selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                     cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);
@@ -411,12 +412,12 @@ namespace BrivoBex
             ProgClass.onlineFlag = true;
             WriteConfigOnly = true;
             byte[] cmd = null;
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 cmd = SetProgCfgCmd(ProgClass.onlineFlag, Convert.ToInt32(productModels.UidLegth, 16));
 
             }
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, Convert.ToInt32(productModels.UidLegth, 16));
             }
@@ -541,12 +542,12 @@ namespace BrivoBex
             string selectitem = string.Empty;
             Dispatcher.Invoke(() =>
             {
-                if (MainWindowViewModel.deviceType == 2)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
                 {
                     selectitem = ProgChipSelect.SelectedItem.ToString();
                     cmd = SetProgCfgCmd(ProgClass.onlineFlag, 0);
                 }
-                if (MainWindowViewModel.deviceType == 4)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 {
                     selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                     cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);
@@ -784,7 +785,7 @@ namespace BrivoBex
                     {
                         // The DCS key goes out in two calls, false then true. A failure in either
                         // returns and ends the auto loop.
-                        if (MainWindowViewModel.DCSKEYflag && (MainWindowViewModel.deviceType == 2 || MainWindowViewModel.deviceType == 4))
+                        if (MainWindowViewModel.DCSKEYflag && (MainWindowViewModel.deviceType == (int)EDeviceType.Socket || MainWindowViewModel.deviceType == (int)EDeviceType.Programmer))
                         {
                             bool writeDcsEnable = prog_writeDcskey(false);
                             if (!writeDcsEnable)

@@ -1,4 +1,5 @@
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using Microsoft.Win32;
 using Panuon.UI.Silver;
 using System;
@@ -44,12 +45,12 @@ namespace BrivoBex
             // thread. If deviceType is neither 2 nor 4, cmd stays null and the cycle stops below.
             Dispatcher.Invoke(new Action(() =>
             {
-                if (deviceType == 2)
+                if (deviceType == (int)EDeviceType.Socket)
                 {
                     selectitem = ProgChipSelect.SelectedItem.ToString();
                     cmd = SetProgCfgCmd(ProgClass.onlineFlag, tB.Length);
                 }
-                else if (deviceType == 4)
+                else if (deviceType == (int)EDeviceType.Programmer)
                 {
                     selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                     cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, tB.Length);
@@ -765,7 +766,7 @@ namespace BrivoBex
                 // and the result is true.
                 if (DCSKEYflag)
                 {
-                    if (deviceType == 2 || deviceType == 4)
+                    if (deviceType == (int)EDeviceType.Socket || deviceType == (int)EDeviceType.Programmer)
                     {
                         string[] texts = new string[] {
                             productModels.DCSAddress0,
@@ -815,7 +816,7 @@ namespace BrivoBex
         {
             if (DCSKEYflag)
             {
-                if (deviceType == 2 || deviceType == 4)
+                if (deviceType == (int)EDeviceType.Socket || deviceType == (int)EDeviceType.Programmer)
                 {
                     string[] texts = new string[] {
                             productModels.DCSAddress0,

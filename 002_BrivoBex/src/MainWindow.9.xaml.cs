@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using Panuon.UI.Silver;
 
 namespace BrivoBex
@@ -86,12 +87,12 @@ namespace BrivoBex
             var selectitem = string.Empty;
             // Only device types 2 and 4 build a config command. Any other type leaves cmd null, so
             // the check below logs Error38 and stops.
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 selectitem = ProgChipSelect.SelectedItem.ToString();
                 cmd = SetProgCfgCmd(ProgClass.onlineFlag, 0);
             }
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                 cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);
@@ -254,12 +255,12 @@ namespace BrivoBex
             WriteConfigOnly = false;
             byte[] cmd = null;
             var selectitem = string.Empty;
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 selectitem = ProgChipSelect.SelectedItem.ToString();
                 cmd = SetProgCfgCmd(ProgClass.onlineFlag, 0);
             }
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 selectitem = ProgrammerChipSelect.SelectedItem.ToString();
                 cmd = SetProgrammerCfgCmd(ProgClass.onlineFlag, 0);

@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using NLog;
 using Panuon.UI.Silver;
 using Panuon.UI.Silver.Core;
@@ -108,7 +109,7 @@ namespace BrivoBex
                         break;
                     case "PROG":
                         CommunicationMode.SelectedIndex = 2;
-                        MainWindowViewModel.deviceType = 2;
+                        MainWindowViewModel.deviceType = (int)EDeviceType.Socket;
                         COM_Tab.Visibility = Visibility.Hidden;
                         USB_Tab.Visibility = Visibility.Hidden;
                         PROG_Tab.Visibility = Visibility.Visible;
@@ -156,7 +157,7 @@ namespace BrivoBex
                         break;
                     case "Programmer":
                         CommunicationMode.SelectedIndex = 4;
-                        MainWindowViewModel.deviceType = 4;
+                        MainWindowViewModel.deviceType = (int)EDeviceType.Programmer;
                         COM_Tab.Visibility = Visibility.Hidden;
                         USB_Tab.Visibility = Visibility.Hidden;
                         PROG_Tab.Visibility = Visibility.Hidden;
@@ -217,11 +218,11 @@ namespace BrivoBex
                                 File.Delete(SysDirectory + "\\myconfig.ini");
                             }
                         }
-                        if (MainWindowViewModel.deviceType == 2)
+                        if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
                         {
                             HandleProgChips(ProgChipTypeSelect.SelectedItem.ToString());
                         }
-                        else if (MainWindowViewModel.deviceType == 4)
+                        else if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                         {
                             HandleProgChips(ProgrammerChipTypeSelect.SelectedItem.ToString());
                         }
@@ -315,7 +316,7 @@ namespace BrivoBex
             {
                 DfuConnect();
             }
-            else if (MainWindowViewModel.deviceType == 2 || MainWindowViewModel.deviceType == 4)
+            else if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket || MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 return;
             }
@@ -418,7 +419,7 @@ namespace BrivoBex
                 }
 
                 //如果开启DCS KEY那么需要额外添加产品芯片ID不一致的错误信息
-                if (MainWindowViewModel.DCSKEYflag && (MainWindowViewModel.deviceType == 2 || MainWindowViewModel.deviceType == 4))
+                if (MainWindowViewModel.DCSKEYflag && (MainWindowViewModel.deviceType == (int)EDeviceType.Socket || MainWindowViewModel.deviceType == (int)EDeviceType.Programmer))
                 {
                     // This applies only in PROG and Programmer modes with DCS KEY on. The match
                     // depends on the wording of the resolved resource text.

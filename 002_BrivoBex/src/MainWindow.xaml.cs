@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using BrivoBex.LogHelper;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using Microsoft.Win32;
 using NLog;
 using NLog.Config;
@@ -559,7 +560,7 @@ namespace BrivoBex
         {
             try
             {
-                if (MainWindowViewModel.deviceType == 2)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
                 {
                     int index = 0;
                     foreach (ProductPROGModel item in MainWindowViewModel.productPROGModels)
@@ -639,7 +640,7 @@ namespace BrivoBex
                     }
                 }
                 //编程器
-                if (MainWindowViewModel.deviceType == 4)
+                if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 {
                     int index = 0;
                     foreach (ProductPROGModel item in MainWindowViewModel.productProgrammerModels)

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.IO;
 using BrivoBex.ViewModels;
+using BrivoBex.ViewModels.RemoteDefine;
 using System.Windows.Interop;
 using System.Windows;
 
@@ -303,7 +304,7 @@ namespace BrivoBex.ViewModels
         {
             progDevices = new List<HID_DEVICE_INFO>();
             byte devType = 1;
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
                 devType = 0;
 
             IntPtr ptr = Prog_GetDevices(devType); ;
@@ -809,12 +810,12 @@ namespace BrivoBex.ViewModels
         public byte[] ReadProgConfig()
         {
             int legth = 0;
-            if (MainWindowViewModel.deviceType == 2)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 legth = 38;
             }
 
-            if (MainWindowViewModel.deviceType == 4)
+            if (MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 legth = 39;
             }
