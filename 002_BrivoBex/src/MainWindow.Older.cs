@@ -397,6 +397,7 @@ namespace BrivoBex
                             var results1 = from elet in value.Elements() select elet;
                             foreach (var tmp in results1)
                             {
+                                chip = new CoordsChip();
                                 chip.Name = tmp.Name.ToString();
                                 chip.Index = tmp.Value;                       
                                 product.Chips.Add(chip);

@@ -276,6 +276,10 @@ namespace BrivoBex
 
         private void DgReadData_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             // The edited cell must hold hex; an optional 0x prefix is accepted by Convert.ToInt32
             // with base 16.
             string Hex = (e.EditingElement as TextBox).Text.Trim();//取出值

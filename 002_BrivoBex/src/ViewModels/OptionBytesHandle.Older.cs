@@ -193,17 +193,8 @@ namespace BrivoBex.ViewModels
             int flag = (int)Math.Ceiling(width / 8.0);
             int widthFlag;
             int lastWidth = width;
-            int lastOffset = offset;
             for (int i = 0; i < flag; i++)
             {
-                // The shift drops the bits below the offset. After padding and reversing, str[j]
-                // is bit j of the shifted byte. Example: 0xF5 >> 1 = 0x7A gives "01111010",
-                // reversed to "01011110", so str[0] is '0'.
-                string str = Convert.ToString((MainWindowViewModel.OptionBytes[index + i]) >> lastOffset, 2).PadLeft(8, '0');
-                str = ReserverStr(str);
-
-                // Only the first byte is offset; later bytes are read from bit 0.
-                lastOffset = 0;
                 // widthFlag is the number of bits read from this byte, and lastWidth is what
                 // remains. Width 12 reads 8 bits and then 4.
                 if (lastWidth > 8)
@@ -217,8 +208,10 @@ namespace BrivoBex.ViewModels
                 }
                 for (int j = 0; j < widthFlag; j++)
                 {
-                    // Each cleared bit adds one to WriteProtect.
-                    if (!str[j].ToString().Equals("1"))
+                    // Bit i * 8 + j of the field lies offset bits on from bit 0 of byte index, so
+                    // a field can run on into the next option byte. Each cleared bit adds one to
+                    // WriteProtect.
+                    if (((MainWindowViewModel.OptionBytes[index + (offset + i * 8 + j) / 8] >> ((offset + i * 8 + j) % 8)) & 0x01) != 1)
                     {
                         MainWindowViewModel.WriteProtect++;
                     }
@@ -235,11 +228,8 @@ namespace BrivoBex.ViewModels
             int flag = (int)Math.Ceiling(width / 8.0);
             int widthFlag;
             int lastWidth = width;
-            int lastOffset = offset;
             for (int i = 0; i < flag; i++)
             {
-                byte a = (byte)((MainWindowViewModel.OptionBytes[index + i]) >> lastOffset);
-                lastOffset = 0;
                 if (lastWidth > 8)
                 {
                     widthFlag = 8;
@@ -251,9 +241,8 @@ namespace BrivoBex.ViewModels
                 }
                 for (int j = 0; j < widthFlag; j++)
                 {
-                    // Bit j of the shifted byte, read without the string round trip used in
-                    // WriteProtect.
-                    int value = a >> j & 1;
+                    // Bit i * 8 + j of the field, as in WriteProtect.
+                    int value = (MainWindowViewModel.OptionBytes[index + (offset + i * 8 + j) / 8] >> ((offset + i * 8 + j) % 8)) & 0x01;
                     if (value != flagvalue)
                     {
                         MainWindowViewModel.WriteProtect++;

@@ -299,6 +299,12 @@ namespace BrivoBex.ViewModels
             }
             catch
             {
+                MainWindowViewModel.ErrorResult = 3;
+                //提示：读取失败
+                if (ErrorEvent != null)
+                {
+                    ErrorEvent();
+                }
                 return;
             }
         }
