@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Media;
+using BrivoBex.ViewModels.RemoteDefine;
 
 namespace BrivoBex {
     public partial class MainWindow : Panuon.UI.Silver.WindowX, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
@@ -479,11 +480,11 @@ namespace BrivoBex {
 
             // Type 2 fills the Prog form and type 4 fills the Programmer form. For any other type
             // only the option bytes are read.
-            if (BrivoBex.ViewModels.MainWindowViewModel.deviceType == 2)
+            if (BrivoBex.ViewModels.MainWindowViewModel.deviceType == (int)EDeviceType.Socket)
             {
                 SetProgConfig(conInfo);
             }
-            if (BrivoBex.ViewModels.MainWindowViewModel.deviceType == 4)
+            if (BrivoBex.ViewModels.MainWindowViewModel.deviceType == (int)EDeviceType.Programmer)
             {
                 SetProgrammerConfig(conInfo);
             }

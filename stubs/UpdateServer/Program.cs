@@ -1,5 +1,5 @@
 // Stand-in for BrivoBex's update server, which can't be had here. It serves what the updater
-// (001_updater) and BrivoBex's start-up check ask, from the package it holds:
+// (updater/) and BrivoBex's start-up check ask, from the package it holds:
 //   dotnet UpdateServer.dll <folder with BrivoBex.zip> <version>   (listens on 127.0.0.1:803)
 // The MD5 is taken from the package when it starts.
 using System.Security.Cryptography;
