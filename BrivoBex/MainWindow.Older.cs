@@ -375,9 +375,8 @@ namespace BrivoBex
                     foreach (var value in listParament)
                     {
                         CoordsChip chip = new CoordsChip();
-                        // A new CoordsChip is created per child element but reused for every child
-                        // of a Chip element, so all entries added in that loop share one object
-                        // and end up holding the last child's name and index.
+                        // Each child of a Chip element gets its own CoordsChip below, so every
+                        // entry keeps its own name and index.
                         if (value.Name == "Number")
                         {
                             product.Number = value.Value;
